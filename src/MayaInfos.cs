@@ -418,10 +418,9 @@ namespace get_maya_infos
                 System.Console.WriteLine(i);
             }
 
-            get_version();
-
-            // If the process has already exited, error 80000001 is recorded and false returned; a
-            // repeat call would hit the duplicate key and only log it.
+            // If the process has already exited, error 80000001 is recorded and false returned
+            // before anything is written to its closed stdin; a repeat call would hit the
+            // duplicate key and only log it.
             if (p.HasExited)
             {
                 var dirty_lines = new List<string>();
@@ -436,6 +435,7 @@ namespace get_maya_infos
                 }
                 return false;
             }
+            get_version();
             return true;
         }
 

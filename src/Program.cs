@@ -681,4 +681,100 @@ namespace get_maya_infos
             return true;
         }
     }
+
+    /// <summary>
+    /// The command line of the program; the four paths are required.
+    /// </summary>
+    class Options
+    {
+        [Option("mayafile", Required = true, HelpText = "The Maya scene (.ma or .mb) to open.")]
+        public string MayaFile { get; set; }
+
+        [Option("exepath", Required = true, HelpText = "Maya's batch program, started with -prompt.")]
+        public string ExePath { get; set; }
+
+        [Option("proj", Required = true, HelpText = "The Maya project folder.")]
+        public string Proj { get; set; }
+
+        [Option("jsonfile", Required = true, HelpText = "The report file to write.")]
+        public string JsonFile { get; set; }
+
+        [Option("format", Default = "json", HelpText = "json: the whole report; images: the plain file list.")]
+        public string Format { get; set; }
+    }
+
+    static class Program
+    {
+        static int Main(string[] args)
+        {
+            // A missing required option prints the usage and gives exit code 1.
+            return Parser.Default.ParseArguments<Options>(args).MapResult(options => Run(options), errors => 1);
+        }
+
+        static int Run(Options options)
+        {
+            var infos = new MayaInfos();
+            // Maya ended at start: the report still carries error 80000001.
+            if (!infos.create_process(options.ExePath, options.Proj, options.JsonFile))
+            {
+                save_report(infos, options);
+                return 1;
+            }
+            try
+            {
+                infos.load_maya_file(options.MayaFile);
+
+                // get_layers fills the renderers that get_plugins reads, and get_plugins the
+                // plugins that get_common_attribute reads.
+                infos.get_modules();
+                infos.get_layers();
+                infos.get_plugins();
+                infos.get_unknown_plugins();
+                infos.list_cameras();
+                infos.get_common_attribute();
+                infos.get_render_path();
+                infos.get_ai_tspath();
+
+                infos.get_scene_related();
+                infos.get_all_assets();
+                infos.get_redshift_caches();
+                infos.get_used_as_filename();
+                infos.get_transform_more_message();
+                infos.get_assets_from_reference_hard();
+                infos.get_dollar_extend_assets();
+                infos.get_sharp_extend_assets();
+                infos.get_clean_textures2();
+                infos.get_assets_from_xgens2();
+                infos.getall_tex_from_ass();
+                infos.getall_tex_from_usd();
+                infos.getall_tex_from_mtlx();
+                infos.getall_tex_from_rs();
+                infos.get_config_ocio_files();
+                infos.try_get_arnold_tx();
+                infos.try_get_asstoc();
+                infos.try_get_m();
+                infos.handleAllAssets();
+                infos.createPathHints();
+
+                save_report(infos, options);
+            }
+            finally
+            {
+                infos.quit_maya();
+            }
+            return 0;
+        }
+
+        static void save_report(MayaInfos infos, Options options)
+        {
+            if (options.Format == "json")
+            {
+                infos.save_jsonfile(options.JsonFile);
+            }
+            else
+            {
+                infos.save_images_only(options.JsonFile);
+            }
+        }
+    }
 }
