@@ -754,8 +754,10 @@ namespace get_maya_infos
 
             
             string mel = string.Format("python(\"{0}\")", createPythonFuncGetSceneRelatedXgens());
+            execute_mels_result(mel);
 
-            string res = execute_mels_result(mel);
+            // The line above only defines the function; this call returns its list.
+            string res = execute_mels_result("python(\"get_scene_related_xgens()\")");
             logger.Info("get_scene_related xgens {}", res);
 
             List<string> xgens = get_all_from_string(res, this.scenefile);

@@ -58,3 +58,58 @@ namespace get_maya_infos.Tests
         }
     }
 }
+
+namespace get_maya_infos.Tests
+{
+    /// <summary>A Maya project in a temp folder, with the scene a test writes into it.</summary>
+    class Project
+    {
+        public readonly string Root = Helpers.NewTempFolder();
+
+        public string Write(string relative, string text)
+        {
+            var path = Path.Combine(Root, relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        public string Touch(string relative)
+        {
+            return Write(relative, "data of " + relative);
+        }
+
+        /// <summary>Writes scenes/shot.ma (Maya ASCII) from the given lines.</summary>
+        public string Scene(params string[] lines)
+        {
+            return Write("scenes/shot.ma", "//Maya ASCII 2024 scene\nrequires maya \"2024\";\n" + string.Join("\n", lines) + "\n");
+        }
+    }
+
+    /// <summary>
+    /// The program's own MayaInfos, started on the Maya stand-in with the project and its scene
+    /// opened, as Main starts it; Dispose quits Maya.
+    /// </summary>
+    class Session : IDisposable
+    {
+        public readonly MayaInfos Infos = new MayaInfos();
+        public readonly string ReportFile = Path.Combine(Helpers.NewTempFolder(), "info.cfg");
+
+        public Session(Project project)
+        {
+            Assert.True(Infos.create_process(Helpers.MayaStandIn, project.Root, ReportFile));
+            Infos.load_maya_file(Path.Combine(project.Root, "scenes", "shot.ma"));
+        }
+
+        public Newtonsoft.Json.Linq.JObject Report()
+        {
+            Infos.save_jsonfile(ReportFile);
+            return Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(ReportFile));
+        }
+
+        public void Dispose()
+        {
+            Infos.quit_maya();
+        }
+    }
+}
