@@ -1031,7 +1031,7 @@ namespace get_maya_infos
                     var enc = info.GetEncoding();
                     // Returns the encoding of the ANSI code page but skips US-ASCII (20127); UTF-8
                     // is used when nothing matches or listing fails.
-                    if (enc.WindowsCodePage == cpno && enc.CodePage != 20127) //us-ascii
+                    if (enc.CodePage == cpno && enc.CodePage != 20127) //us-ascii
                         return enc;
                 }
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 // MayaInfos and Globals keep process-wide state, so the tests run one at a time.
@@ -39,7 +40,7 @@ namespace get_maya_infos.Tests
         /// Runs the built program under Mono as a user does, from a working folder outside any
         /// project, and returns its exit code and standard output.
         /// </summary>
-        public static int RunProgram(string arguments, out string output)
+        public static int RunProgram(string arguments, out string output, params string[] environment)
         {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "get_maya_infos.exe");
             var start = new ProcessStartInfo("mono", string.Format("\"{0}\" {1}", exe, arguments));
@@ -48,6 +49,10 @@ namespace get_maya_infos.Tests
             start.RedirectStandardError = true;
             start.WorkingDirectory = NewTempFolder();
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            foreach (var pair in environment)
+            {
+                start.EnvironmentVariables[pair.Split('=')[0]] = pair.Substring(pair.IndexOf('=') + 1);
+            }
             using (var p = Process.Start(start))
             {
                 var error = p.StandardError.ReadToEndAsync();
@@ -79,6 +84,20 @@ namespace get_maya_infos.Tests
             return Write(relative, "data of " + relative);
         }
 
+        /// <summary>
+        /// Runs the whole program on scenes/shot.ma and returns its JSON report; the environment
+        /// entries ("KEY=VALUE") reach Maya through the program.
+        /// </summary>
+        public JObject Report(params string[] environment)
+        {
+            var report = Path.Combine(Helpers.NewTempFolder(), "info.cfg");
+            string output;
+            int exit = Helpers.RunProgram(string.Format("--mayafile \"{0}/scenes/shot.ma\" --exepath \"{1}\" --proj \"{0}\" --jsonfile \"{2}\"",
+                Root, Helpers.MayaStandIn, report), out output, environment);
+            Assert.True(exit == 0, output);
+            return JObject.Parse(File.ReadAllText(report));
+        }
+
         /// <summary>Writes scenes/shot.ma (Maya ASCII) from the given lines.</summary>
         public string Scene(params string[] lines)
         {
@@ -101,10 +120,10 @@ namespace get_maya_infos.Tests
             Infos.load_maya_file(Path.Combine(project.Root, "scenes", "shot.ma"));
         }
 
-        public Newtonsoft.Json.Linq.JObject Report()
+        public JObject Report()
         {
             Infos.save_jsonfile(ReportFile);
-            return Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(ReportFile));
+            return JObject.Parse(File.ReadAllText(ReportFile));
         }
 
         public void Dispose()
