@@ -43,19 +43,19 @@ namespace get_maya_infos
             var particles_textures = new List<string>();
             foreach (var p in particles)
             {
-                mel = String.Format("{0}.useParticleDiskCache", p);
+                mel = String.Format("getAttr {0}.useParticleDiskCache", p);
 
                 // Only dynGlobals nodes with the particle disk cache turned on contribute files;
                 // any answer other than "0" counts as on.
                 if (execute_mels_result(mel) != "0")
                 {
-                    mel = String.Format("{0}.cacheDirectory", p);
+                    mel = String.Format("getAttr {0}.cacheDirectory", p);
 
                     String disk_cache_folder = execute_mels_result(mel);
 
-                    // The files are looked up under the project's particle folder named after the
-                    // node, so disk_cache_folder is read but not used to build this path.
-                    String cache_particle_path = String.Format(@"{0}\particle\{1}", proj, p);
+                    // The files are looked up under the project's particle folder, in the
+                    // folder that cacheDirectory names.
+                    String cache_particle_path = String.Format(@"{0}\particle\{1}", proj, disk_cache_folder);
                     if (Directory.Exists(cache_particle_path))
                     {
                         foreach (var t in Directory.GetFiles(cache_particle_path))
