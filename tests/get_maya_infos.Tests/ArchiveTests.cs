@@ -1,0 +1,82 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace get_maya_infos.Tests
+{
+    /// <summary>Job 8: archives read through Arnold in Maya, usdcat, redshiftCmdLine and text scans.</summary>
+    public class ArchiveTests
+    {
+        static List<string> Images(Project project)
+        {
+            return project.Report()["images"].Select(x => ((string)x).Replace('\\', '/')).ToList();
+        }
+
+        [Fact]
+        public void StandInAssGivesItsTexture()
+        {
+            var project = new Project();
+            var texture = project.Touch("tex/leaf.png");
+            var ass = project.Write("arch/tree.ass", "options\n{\n name options\n}\n\nimage\n{\n name leafTex\n filename \"/"
+                + texture + "\"\n}\n\npolymesh\n{\n name leaves\n}\n");
+            project.Scene(
+                "createNode aiStandIn -n \"treeShape\";",
+                "    setAttr \".dso\" -type \"string\" \"/" + ass + "\";");
+
+            Assert.Contains(texture, Images(project));
+        }
+
+        [Fact]
+        public void UsdLayerGivesItsRelativeAsset()
+        {
+            var project = new Project();
+            var bark = project.Touch("arch/tex/bark.png");
+            project.Write("arch/set.usda", "#usda 1.0\ndef Shader \"bark\"\n{\n    asset inputs:file = @./tex/bark.png@\n}\n");
+            project.Scene(
+                "createNode aiStandIn -n \"setShape\";",
+                "    setAttr \".dso\" -type \"string\" \"arch/set.usda\";");
+
+            Assert.Contains(Images(project), x => Path.GetFullPath(x.Replace("/./", "/")) == bark);
+        }
+
+        [Fact]
+        public void RedshiftProxyGivesItsTextureThroughBothReaders()
+        {
+            var project = new Project();
+            var texture = project.Touch("tex/rock.png");
+            var proxy = project.Write("proxy/rock.rs", "Redshift proxy\n/" + texture + "\n");
+            project.Scene(
+                "createNode RedshiftProxyMesh -n \"rockProxy\";",
+                "    setAttr \".fn\" -type \"string\" \"" + proxy + "\";");
+            Globals.MayaEnvs["REDSHIFT_COREDATAPATH"] = Path.Combine(Helpers.RepoRoot, "stubs", "redshift");
+            try
+            {
+                using (var session = new Session(project))
+                {
+                    Assert.Contains(texture, session.Infos.get_assets_from_rs(proxy).Select(x => x.Replace('\\', '/')));
+                    Assert.Contains(texture, session.Infos.get_assets_from_ass(proxy).Select(x => x.Replace('\\', '/')));
+                }
+            }
+            finally
+            {
+                Globals.MayaEnvs.Remove("REDSHIFT_COREDATAPATH");
+            }
+        }
+
+        [Fact]
+        public void MaterialxGivesTheFilesItNames()
+        {
+            var project = new Project();
+            var albedo = project.Touch("tex/wood_albedo.png");
+            var mtlx = project.Write("mat/wood.mtlx", "<?xml version=\"1.0\"?>\n<materialx version=\"1.38\">\n"
+                + "  <image name=\"albedo\" type=\"color3\">\n    <input name=\"file\" type=\"filename\" value=\"/" + albedo + "\" />\n"
+                + "  </image>\n</materialx>\n");
+            project.Scene(
+                "createNode aiMaterialx -n \"woodMtlx\";",
+                "    setAttr \".filename\" -type \"string\" \"/" + mtlx + "\";");
+
+            Assert.Contains(albedo, Images(project));
+        }
+    }
+}
