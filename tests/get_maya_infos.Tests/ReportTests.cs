@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace get_maya_infos.Tests
@@ -27,22 +26,13 @@ namespace get_maya_infos.Tests
             return project;
         }
 
-        static int Run(Project project, string scene, string report, string format, out string output)
-        {
-            return Helpers.RunProgram(string.Format("--mayafile \"{0}\" --exepath \"{1}\" --proj \"{2}\" --jsonfile \"{3}\" --format {4}",
-                scene, Helpers.MayaStandIn, project.Root, report, format), out output);
-        }
-
         [Fact]
         public void JsonReportHoldsSettingsFilesAndMissing()
         {
-            string scene, output;
+            string scene;
             var project = ShotProject(out scene);
-            var report = Path.Combine(Helpers.NewTempFolder(), "info.cfg");
 
-            Assert.Equal(0, Run(project, scene, report, "json", out output));
-
-            var json = JObject.Parse(File.ReadAllText(report));
+            var json = project.Report();
             var layer = json["layers"]["defaultRenderLayer"];
             Assert.Equal("mayaSoftware", (string)layer["render"]);
             Assert.Equal("1-10", (string)layer["frame_range"]);
@@ -70,7 +60,8 @@ namespace get_maya_infos.Tests
             var project = ShotProject(out scene);
             var list = Path.Combine(Helpers.NewTempFolder(), "file.txt");
 
-            Assert.Equal(0, Run(project, scene, list, "images", out output));
+            Assert.Equal(0, Helpers.RunProgram(string.Format("--mayafile \"{0}\" --exepath \"{1}\" --proj \"{2}\" --jsonfile \"{3}\" --format images",
+                scene, Helpers.MayaStandIn, project.Root, list), out output));
 
             var lines = File.ReadAllLines(list);
             Assert.Contains(project.Root + "/sourceimages/wood.png", lines);
