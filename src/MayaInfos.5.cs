@@ -535,12 +535,14 @@ namespace get_maya_infos
                  string output = filepath;
                  foreach (Match match_ in _match)
                  {
+                     if (frame_rgx.IsMatch(match_.Value))
+                         continue;
                      string data = match_.Groups["data"].Value;
                      string mel2 = string.Format("getenv {0}", data);
                      string mel_result2 = execute_mels_result(mel2);
                      logger.Info("env name: {0}, value:{1}", data, mel_result2);
-                     // Each ${VAR} is replaced by the value Maya's getenv returns, an empty string
-                     // when unset.
+                     // Each ${VAR} but ${FRAME} is replaced by the value Maya's getenv returns, an
+                     // empty string when unset.
                      output = output.Replace(match_.Value, mel_result2);
                  }
                  logger.Info("get_dollar_extend_assets new {}", output);

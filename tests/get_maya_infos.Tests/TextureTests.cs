@@ -43,12 +43,15 @@ namespace get_maya_infos.Tests
         {
             var project = new Project();
             var tiles = new[] { project.Touch("sourceimages/tiles/tile.1001.exr"), project.Touch("sourceimages/tiles/tile.1002.exr") };
-            var frames = new[] { project.Touch("sourceimages/fx/fx.0001.exr"), project.Touch("sourceimages/fx/fx.0002.exr") };
+            var frames = new[] { project.Touch("sourceimages/fx/fx.0001.exr"), project.Touch("sourceimages/fx/fx.0002.exr"),
+                project.Touch("sourceimages/fx/fire.0001.png"), project.Touch("sourceimages/fx/fire.0002.png") };
             project.Scene(
                 "createNode file -n \"tile\";",
                 "    setAttr \".fileTextureName\" -type \"string\" \"sourceimages/tiles/tile.<UDIM>.exr\";",
                 "createNode file -n \"fx\";",
-                "    setAttr \".fileTextureName\" -type \"string\" \"sourceimages/fx/fx.####.exr\";");
+                "    setAttr \".fileTextureName\" -type \"string\" \"sourceimages/fx/fx.####.exr\";",
+                "createNode file -n \"fire\";",
+                "    setAttr \".fileTextureName\" -type \"string\" \"sourceimages/fx/fire.${FRAME}.png\";");
 
             var json = project.Report();
 
@@ -60,6 +63,8 @@ namespace get_maya_infos.Tests
             var sequence = Normalized(json["Sequence"]);
             Assert.Contains(sequence, x => x.EndsWith("sourceimages/tiles/tile.<UDIM>.exr"));
             Assert.Contains(sequence, x => x.EndsWith("sourceimages/fx/fx.####.exr"));
+            Assert.Contains(sequence, x => x.EndsWith("sourceimages/fx/fire.${FRAME}.png"));
+            Assert.DoesNotContain(images.Concat(Normalized(json["Missing"])), x => x.EndsWith("fire..png"));
         }
 
         [Fact]
