@@ -31,6 +31,35 @@ namespace get_maya_infos.Tests
         }
 
         [Fact]
+        public void RenderManTextureFolderFollowsTheStage()
+        {
+            var project = new Project();
+            var texture = project.Touch("renderman/shot1/textures/wood.tex");
+            project.Scene();
+
+            var images = project.Report("STAGE=shot1", "rfmTextures=renderman/$STAGE/textures")["images"];
+
+            Assert.Contains(texture, images.Select(x => (string)x));
+        }
+
+        [Fact]
+        public void QualothClothGivesItsCacheFiles()
+        {
+            var project = new Project();
+            var cache = project.Touch("cache/qualoth/shirt.0001.qlc");
+            project.Touch("cache/qualoth/pants.0001.qlc");
+            project.Scene(
+                "createNode qlClothShape -n \"shirtShape\";",
+                "    setAttr \".cacheFolder\" -type \"string\" \"" + project.Root + "/cache/qualoth\";",
+                "    setAttr \".cacheName\" -type \"string\" \"shirt\";");
+
+            var images = project.Report()["images"].Select(x => (string)x).ToList();
+
+            Assert.Contains(cache, images);
+            Assert.DoesNotContain(images, x => x.Contains("pants"));
+        }
+
+        [Fact]
         public void NCacheNodeListsItsXmlAndMcFiles()
         {
             var project = new Project();

@@ -13,7 +13,8 @@ namespace get_maya_infos.Tests
         {
             var project = new Project();
             var plugin = project.Write("plug-ins/myPlugin.py", "# a Maya plugin\n");
-            project.Scene("requires \"myPlugin\" \"1.2\";", "requires -nodeType \"ghostNode\" \"ghostPlugin\" \"3.0\";");
+            project.Scene("requires \"myPlugin\" \"1.2\";", "requires -nodeType \"ghostNode\" \"ghostPlugin\" \"3.0\";",
+                "createNode ghostNode -n \"ghost1\";");
 
             var json = project.Report("MAYA_PLUG_IN_PATH=" + Path.GetDirectoryName(plugin));
 
@@ -29,20 +30,34 @@ namespace get_maya_infos.Tests
             var unknown = json["unknown_plugins"].Single();
             Assert.Equal("ghostPlugin", (string)unknown["name"]);
             Assert.Equal("3.0", (string)unknown["version"]);
+            Assert.Equal("1", (string)unknown["with_nodes"]);
         }
 
         [Fact]
-        public void CommonHoldsSceneValuesAndEnvironsTheVariablesUsed()
+        public void ModulesCommonAndEnvironsHoldMayaAndSceneValues()
         {
             var project = new Project();
             project.Touch("maps/wood.png");
+            project.Write("modules/fur.mod", "+ furTools 2.1 /opt/furTools\n");
             project.Scene(
                 "currentUnit -l meter -a degree -t ntsc;",
+                "select -ne :defaultColorMgtGlobals;",
+                "    setAttr \".cmEnabled\" no;",
+                "    setAttr \".configFilePath\" -type \"string\" \"//studio/ocio/config.ocio\";",
                 "createNode file -n \"wood\";",
                 "    setAttr \".fileTextureName\" -type \"string\" \"${MAPS}/wood.png\";");
 
-            var json = project.Report("MAPS=/" + project.Root + "/maps");
+            var json = project.Report("MAPS=/" + project.Root + "/maps", "MAYA_MODULE_PATH=" + project.Root + "/modules");
 
+            var module = json["modules"].Single();
+            Assert.Equal("furTools", (string)module["name"]);
+            Assert.Equal("2.1", (string)module["version"]);
+            Assert.Equal("/opt/furTools", (string)module["path"]);
+            Assert.Equal("0", (string)json["Common"]["cmEnabled"]);
+            Assert.Equal("0", (string)json["Common"]["cmConfigFileEnabled"]);
+            Assert.Equal("//studio/ocio/config.ocio", (string)json["Common"]["configFilePath"]);
+            Assert.Equal("1", (string)json["Common"]["hasRenderSetup"]);
+            Assert.Equal("1", (string)json["Common"]["renderSetup_includeAllLights"]);
             Assert.Equal("24", (string)json["Common"]["frameRate"]);
             Assert.Equal("meter", (string)json["Common"]["currentUnitLinear"]);
             Assert.Equal("ntsc", (string)json["Common"]["currentUnitTime"]);
