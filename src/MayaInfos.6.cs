@@ -63,9 +63,9 @@ namespace get_maya_infos
             IEnumerable<string> ss = new List<string>();
 
             // Starts from config.ocio files already collected. Every file found recursively under
-            // the path is added, so the files the config refers to travel with it.
+            // the config's folder is added, so the files the config refers to travel with it.
             List<string> clean_tex = clean_textures_.AsParallel().Where(x => x.EndsWith("config.ocio")).Where(x=>File.Exists(x)).ToList().Select(x=>GetExactPathName(x)).Aggregate(ss, (a, b) => 
-            { var di = new DirectoryInfo(b);  var files = di.GlobFiles("**/*").ToList();    return a.Concat(files.AsParallel().Select(x=>x.FullName).ToList()); }).Distinct().ToList();
+            { var di = new DirectoryInfo(GetDirectoryName(b));  var files = di.GlobFiles("**/*").ToList();    return a.Concat(files.AsParallel().Select(x=>x.FullName).ToList()); }).Distinct().ToList();
 
             textures_.AddRange(clean_tex);
             clean_textures_.AddRange(clean_tex);

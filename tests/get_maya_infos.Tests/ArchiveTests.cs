@@ -65,6 +65,35 @@ namespace get_maya_infos.Tests
         }
 
         [Fact]
+        public void OcioConfigsTakeTheFilesBesideThem()
+        {
+            var project = new Project();
+            var configs = new List<string>();
+            var luts = new List<string>();
+            foreach (var name in new[] { "fileNode", "colourManagement" })
+            {
+                var folder = Path.Combine(Helpers.NewTempFolder(), name);
+                Directory.CreateDirectory(Path.Combine(folder, "luts"));
+                configs.Add(Path.Combine(folder, "config.ocio"));
+                File.WriteAllText(configs.Last(), "ocio_profile_version: 2\n");
+                luts.Add(Path.Combine(folder, "luts", "a.spi1d"));
+                File.WriteAllText(luts.Last(), "Version 1\n");
+            }
+            project.Scene(
+                "createNode file -n \"view\";",
+                "    setAttr \".fileTextureName\" -type \"string\" \"/" + configs[0] + "\";",
+                "select -ne :defaultColorMgtGlobals;",
+                "    setAttr \".configFileEnabled\" yes;",
+                "    setAttr \".configFilePath\" -type \"string\" \"" + configs[1] + "\";");
+
+            var images = Images(project);
+
+            Assert.Contains(luts[0], images);
+            Assert.Contains(configs[1], images);
+            Assert.Contains(luts[1], images);
+        }
+
+        [Fact]
         public void MaterialxGivesTheFilesItNames()
         {
             var project = new Project();
