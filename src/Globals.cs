@@ -38,9 +38,9 @@ namespace get_maya_infos
                 {
                     foreach(var x in get_maya_infos.Properties.Settings.Default.MayaEnvs )
                     {
-                        // Splits on every "=", so only the text between the first and second "="
-                        // is kept as the value; an entry with no "=" throws here.
-                        var xvalues = x.Split(new string[] { "=" },StringSplitOptions.None);
+                        // Splits at the first "=" only, so the value keeps any later "="; an entry
+                        // with no "=" throws here.
+                        var xvalues = x.Split(new string[] { "=" }, 2, StringSplitOptions.None);
                         var key = xvalues[0];
                         // First entry wins: a later duplicate key is ignored.
                         if( ! MayaEnvs.ContainsKey( key ) )

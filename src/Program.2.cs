@@ -621,9 +621,9 @@ namespace get_maya_infos
                 string ansa = execute_mels_result(cmdstr);
                 if (ansa.Length < 2)
                     continue;
-                // Only a drive colon counts as absolute here. A UNC path such as \\server\share
-                // therefore gets proj prepended.
-                if (ansa[1] == ':')
+                // A drive letter or a UNC path such as \\server\share is absolute; anything
+                // else gets proj prepended.
+                if (IsAbsolute(ansa))
                 {
                     archives.Add(ansa);
                 }
@@ -634,9 +634,8 @@ namespace get_maya_infos
                 }
             }
             // Backslashes become '/' and then "//" collapses to '/'. For example, "C:\\a\\b.rib"
-            // becomes "C:/a/b.rib". This also collapses the leading "//" of a UNC path.
-            var ch = archives.Select(x => x.Replace("\\", "/")
-                            .Replace("//", "/"))
+            // becomes "C:/a/b.rib". The leading "//" of a UNC path stays.
+            var ch = archives.Select(x => Regex.Replace(x.Replace("\\", "/"), "(?<!^)//", "/"))
                             .Distinct();
             textures_.AddRange(ch);
             return true;
@@ -906,6 +905,7 @@ namespace get_maya_infos
             // asynchronously, this overload also waits for the output stream to finish, so myseq
             // is complete when it is returned.
             p.WaitForExit();
+            p.Close();
 
 
             return myseq;
