@@ -49,10 +49,9 @@ namespace get_maya_infos
                         foreach (var redshift_type in redshift_nodetypes)
                         {
                             mel = string.Format("ls -type {0}", redshift_type);
-                            var redshift_nodes = execute_mels_result(mel).Split(' ');
+                            var redshift_nodes = execute_mels_result(mel).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                             // The filter runs after the ls query, so the excluded types are still
-                            // queried but not counted. An empty ls result still adds 1, because
-                            // Split yields one "" element.
+                            // queried but not counted. An empty ls result adds nothing.
                             if (redshift_type == "RedshiftOptions" || redshift_type == "RedshiftMaterial" || redshift_type == "RedshiftState" || redshift_type == "RedshiftPostEffects")
                                 continue;
                             redshift_object_nums += redshift_nodes.Length;
@@ -704,8 +703,8 @@ namespace get_maya_infos
                     texture_cs.Add(cs_info);
                 }
 
-                // The exact-case path is added to the field list, while the raw path goes to the
-                // per-type local list only when neither list already holds it.
+                // The exact-case path is added to the field list, and the raw path goes to the
+                // per-type local list once.
                 var true_path = GetExactPathName(tex_path);
                 if (!this.textures_.Contains(true_path))
                     this.textures_.Add(true_path);
@@ -720,7 +719,7 @@ namespace get_maya_infos
                         textures_.AddRange(seq_files);
                     }
                 }
-                if (!this.textures_.Contains(tex_path) && !textures_.Contains(tex_path))
+                if (!textures_.Contains(tex_path))
                     textures_.Add(tex_path);
             }
             // A repeated type, such as VRayScannedMtl called twice, is appended to the existing

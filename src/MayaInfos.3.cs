@@ -69,15 +69,15 @@ namespace get_maya_infos
                 IEnumerable<string> my = reference_.Where(x => fileExists(x)).Aggregate(myseq, (a, x) => a.Concat(get_digit_extend_assets(x)));
                 clean_textures_.AddRange(my);
 
-                // "reference" is an alias of reference_, not a copy. On a second call, AddRange
-                // appends the list into itself.
+                // "reference" is an alias of reference_, not a copy, so a second call only points
+                // it at the list again.
                 if (!textures_by_type_.ContainsKey("reference"))
                 {
                     textures_by_type_.Add("reference", reference_);
                 }
                 else
                 {
-                    textures_by_type_["reference"].AddRange(reference_);
+                    textures_by_type_["reference"] = reference_;
                 }
 
 
@@ -275,6 +275,7 @@ namespace get_maya_infos
                     if (assetfile.ToLower().EndsWith(".ass") || assetfile.ToLower().EndsWith(".ass.gz")) {
                         if (filesize > 100*1048576) {
                             logger.Info("get_all_from_stream <{0}>, file size {1}, too big, ignore it.", assetfile, filesize);
+                            sr.Close();
                             return myseq;
                         }
                     }
@@ -283,6 +284,7 @@ namespace get_maya_infos
                     if (assetfile.ToLower().EndsWith(".ma") || assetfile.ToLower().EndsWith(".mb")) {
                         if (filesize > ignoreFileSizeLimit) {
                             logger.Info("get_all_from_stream <{0}>, file size {1}, too big, ignore it.", assetfile, filesize);
+                            sr.Close();
                             return myseq;
                         }
                     }
@@ -353,10 +355,11 @@ namespace get_maya_infos
                 {
                     while (sr.Peek() >= 0)
                     {
-                        // A ReadMaxFileSize of 0 means no limit. The check uses the base stream
-                        // position, which runs ahead of the chars returned because StreamReader
-                        // buffers.
-                        if (sr.BaseStream.Position > read_max_filesize && read_max_filesize != 0)
+                        // A ReadMaxFileSize of 0 means no limit, and a stream that can't tell its
+                        // position, such as a .ass.gz one, is read whole. The check uses the base
+                        // stream position, which runs ahead of the chars returned because
+                        // StreamReader buffers.
+                        if (read_max_filesize != 0 && sr.BaseStream.CanSeek && sr.BaseStream.Position > read_max_filesize)
                         {
                             logger.Info("get_all_from_stream |{0}|, file read bytes reach max size {1}.",assetfile, read_max_filesize);
                             break;
@@ -496,8 +499,8 @@ namespace get_maya_infos
 
                                         a.Add(GetExactPathName(result));
                                         // textures_ is a plain list written here from parallel
-                                        // workers.
-                                        textures_.Add(result);
+                                        // workers, so each add takes its lock.
+                                        lock (textures_) textures_.Add(result);
 
                                     }
                                 }

@@ -82,7 +82,7 @@ namespace get_maya_infos
                     catch (Exception e)
                     {
                     logger.Info("get_assets_from_xgens |{0}|, exception {}", x, e.ToString());
-                    return new List<string>();
+                    return a;
                 }
             }).Distinct();
 
@@ -312,7 +312,7 @@ namespace get_maya_infos
                 catch (Exception e)
                 {
                     logger.Info("get_assets_from_xgen |{}|, exception {}", folder, e.ToString());
-                    return new List<string>();
+                    return a;
                 }
              }
              ).Distinct();
@@ -331,7 +331,7 @@ namespace get_maya_infos
                  catch (Exception e)
                  {
                      logger.Info("get_assets_from_xgen baked |{0}|, exception {}", folder, e.ToString());
-                     return new List<string>();
+                     return a;
                  }
              }
              ).Distinct();
@@ -342,7 +342,8 @@ namespace get_maya_infos
 
             var additional_folder = xgen_texfiles
                 .Where(x=>frame_rgx.IsMatch(x))
-                .Where(x => File.Exists(x))
+                // The name still holds ${FRAME}, so it is the archives' folder that must exist.
+                .Where(x => Directory.Exists(Path.GetDirectoryName(x)))
                 .Select(x =>GetExactPathName(x))
                 .Aggregate(MASTER_SEED, (a, x) =>
                 {
@@ -371,7 +372,6 @@ namespace get_maya_infos
             // References found inside the xgen files go into both clean_textures_ and textures_.
             clean_textures_.AddRange(xgen_texfiles);
 
-            textures_.AddRange(xgen_texfiles);
             textures_.AddRange(xgen_texfiles);
 
             // The resolved data folders are kept as well, for callers that need the folders
@@ -412,7 +412,7 @@ namespace get_maya_infos
                 catch (Exception e)
                 {
                     logger.Info("get_assets_from_xgens |{0}|, exception {}", x, e.ToString());
-                    return new List<string>();
+                    return a;
                 }
             }).Distinct();
 
@@ -533,7 +533,7 @@ namespace get_maya_infos
                  catch (Exception e)
                  {
                      logger.Info("get_assets_from_xgen |{0}|, exception {}", folder, e.ToString());
-                     return new List<string>();
+                     return a;
                  }
              }
              ).Distinct();
@@ -551,7 +551,7 @@ namespace get_maya_infos
                  catch (Exception e)
                  {
                      logger.Info("get_assets_from_xgen baked |{0}|, exception {}", folder, e.ToString());
-                     return new List<string>();
+                     return a;
                  }
              }
              ).Distinct();
@@ -560,7 +560,8 @@ namespace get_maya_infos
 
             var additional_folder = xgen_texfiles
                 .Where(x => frame_rgx.IsMatch(x))
-                .Where(x => File.Exists(x))
+                // The name still holds ${FRAME}, so it is the archives' folder that must exist.
+                .Where(x => Directory.Exists(Path.GetDirectoryName(x)))
                 .Select(x => GetExactPathName(x))
                 .Aggregate(MASTER_SEED, (a, x) =>
                 {
@@ -584,7 +585,6 @@ namespace get_maya_infos
 
             clean_textures_.AddRange(xgen_texfiles);
 
-            textures_.AddRange(xgen_texfiles);
             textures_.AddRange(xgen_texfiles);
 
             xgen_datapath_.AddRange(xgen_datapath);

@@ -116,6 +116,7 @@ namespace get_maya_infos
             // WaitForExit with no timeout blocks until usdcat ends; a hung usdcat stalls the whole
             // scan.
             p.WaitForExit();
+            p.Close();
             IEnumerable<string> results_ = new List<string>();
             // Each referenced USD layer is scanned in turn and its own references are appended, so
             // nested layers are collected to any depth; cycles stop because every path is

@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace get_maya_infos.Tests
@@ -94,18 +97,29 @@ namespace get_maya_infos.Tests
         }
 
         [Fact]
-        public void MaterialxGivesTheFilesItNames()
+        public async Task MaterialxGivesTheFilesItNames()
         {
             var project = new Project();
             var albedo = project.Touch("tex/wood_albedo.png");
+            var bark = project.Touch("tex/bark.png");
+            // A gzipped archive can't tell its stream position; reading it must not stall the scan.
+            var archive = Path.Combine(project.Root, "arch", "bark.ass.gz");
+            Directory.CreateDirectory(Path.GetDirectoryName(archive));
+            using (var gz = new StreamWriter(new GZipStream(File.Create(archive), CompressionMode.Compress)))
+            {
+                gz.Write("image\n{\n name barkTex\n filename \"/" + bark + "\"\n}\n");
+            }
             var mtlx = project.Write("mat/wood.mtlx", "<?xml version=\"1.0\"?>\n<materialx version=\"1.38\">\n"
                 + "  <image name=\"albedo\" type=\"color3\">\n    <input name=\"file\" type=\"filename\" value=\"/" + albedo + "\" />\n"
-                + "  </image>\n</materialx>\n");
+                + "  </image>\n  <input name=\"proxy\" type=\"filename\" value=\"/" + archive + "\" />\n</materialx>\n");
             project.Scene(
                 "createNode aiMaterialx -n \"woodMtlx\";",
                 "    setAttr \".filename\" -type \"string\" \"/" + mtlx + "\";");
 
-            Assert.Contains(albedo, Images(project));
+            var run = Task.Run(() => Images(project));
+            Assert.True(await Task.WhenAny(run, Task.Delay(TimeSpan.FromMinutes(2))) == run, "the scan of the .ass.gz archive hangs");
+            Assert.Contains(albedo, await run);
+            Assert.Contains(bark, await run);
         }
     }
 }
